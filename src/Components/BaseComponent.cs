@@ -1,5 +1,3 @@
-using ColorPicker.Models;
-using ColorPicker.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -403,7 +401,7 @@ namespace WinSnapper.Components
             _contentControl.RenderTransform = rotate;
         }
 
-        public void LockMovement(bool lockValue)
+        public void LockMovement(bool lockValue = true)
         {
             // The hard cast throws if a part with this name is not a MoveThumb. A block built
             // without handles yields null.
@@ -420,7 +418,7 @@ namespace WinSnapper.Components
             LockMovement(true);
         }
 
-        public void LockResize(bool lockValue)
+        public void LockResize(bool lockValue = true)
         {
             Control resizeDecorator = (Control)_contentControl.Template?.FindName("ResizeDecoratorTemplate", _contentControl);
 

@@ -96,7 +96,7 @@ namespace WinSnapper.Components
                 Shape.UpdateLayout();
             });
 
-            CommonHelpers.AddToolMenus(this, _contentControl, bitmapSource: null, saveCanvas: innerCanvas);
+            CommonHelpers.AddToolMenus(this, _contentControl, source: null, innerCanvas: innerCanvas);
         }
 
         /// <summary>

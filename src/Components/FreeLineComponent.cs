@@ -59,7 +59,7 @@ namespace WinSnapper.Components
             // collection.
             SetPoints(new List<Point>());
 
-            CommonHelpers.AddToolMenus(this, _contentControl, bitmapSource: null, saveCanvas: innerCanvas);
+            CommonHelpers.AddToolMenus(this, _contentControl, source: null, innerCanvas: innerCanvas);
         }
 
         public void SetPoints(List<Point> points)

@@ -148,7 +148,7 @@ namespace WinSnapper.Components
                 }
             });
 
-            CommonHelpers.AddToolMenus(this, _contentControl, bitmapSource: BitmapSource, _innerCanvas);
+            CommonHelpers.AddToolMenus(this, _contentControl, source: BitmapSource, _innerCanvas);
         }
 
         public void ResetImage(BitmapSource source)

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -70,6 +71,7 @@ namespace WinSnapper.Dialogs
                         // Tag now carries the download URL for this button rather than a saved
                         // caption.
                         this.ButtonUpdateNow.Tag = args.DownloadURL; 
+                        releaseNotesUrl = args.ChangelogURL;
                     }
                     else
                     {
@@ -89,10 +91,17 @@ namespace WinSnapper.Dialogs
 
         private async void ButtonUpdateNow_OnClick(object sender, RoutedEventArgs e)
         {
+            OpenInBrowser((string)ButtonUpdateNow.Tag);
         }
 
         private void ButtonReleaseNotes_OnClick(object sender, RoutedEventArgs e)
         {
+            OpenInBrowser(releaseNotesUrl);
+        }
+
+        private static void OpenInBrowser(string url)
+        {
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
 
         /// <summary>
