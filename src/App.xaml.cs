@@ -25,8 +25,6 @@ namespace WinSnapper
         /// </summary>
         private static Mutex _instanceMutex;
 
-        private TaskbarIcon _trayIcon;
-
         /// <summary>
         /// Maximizes the capture overlay before showing it, so it covers the screen.
         /// ScreenCaptureWindows must be assigned before this is called.
@@ -72,8 +70,8 @@ namespace WinSnapper
 
             ScreenCaptureWindows = NewScreenCaptureWindow();
 
-            _trayIcon = (TaskbarIcon)FindResource("TrayIcon");
-            _trayIcon.ForceCreate(false);
+            // The icon stays in the application's resources, and disposes itself when the program exits.
+            ((TaskbarIcon)FindResource("TrayIcon")).ForceCreate(false);
 
             if (!LicenseHelper.IsLicensed(out _, out _))
             {
