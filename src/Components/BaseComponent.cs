@@ -529,7 +529,7 @@ namespace WinSnapper.Components
 
             if (component is TextComponent oText)
             {
-                var textComponent = App.MainWin.LoadTextComponent(canvas);
+                var textComponent = App.MainWin.LoadTextComponent(canvas, true);
                 textComponent._contentControl.RenderTransform = Clone(oText._contentControl.RenderTransform);
                 textComponent._contentControl.RenderTransformOrigin = oText._contentControl.RenderTransformOrigin;
                 textComponent._contentControl.LayoutTransform = Clone(oText._contentControl.LayoutTransform);
@@ -541,7 +541,7 @@ namespace WinSnapper.Components
             }
             else if (component is RectangleComponent oRectangle)
             {
-                var newRect = App.MainWin.LoadRectangleComponent(canvas, oRectangle.StrokeOnly, oRectangle.Width, oRectangle.Height);
+                var newRect = App.MainWin.LoadRectangleComponent(canvas, oRectangle.StrokeOnly, oRectangle.Width, oRectangle.Height, true);
                 newRect._contentControl.RenderTransform = Clone(oRectangle._contentControl.RenderTransform);
                 newRect._contentControl.RenderTransformOrigin = oRectangle._contentControl.RenderTransformOrigin;
                 newRect._contentControl.LayoutTransform = Clone(oRectangle._contentControl.LayoutTransform);
@@ -563,7 +563,7 @@ namespace WinSnapper.Components
             }
             else if (component is EllipseComponent oEllipse)
             {
-                var newEllipse = App.MainWin.LoadEllipseComponent(canvas, oEllipse.StrokeOnly, oEllipse.Width, oEllipse.Height);
+                var newEllipse = App.MainWin.LoadEllipseComponent(canvas, oEllipse.StrokeOnly, oEllipse.Width, oEllipse.Height, true);
                 newEllipse._contentControl.RenderTransform = Clone(oEllipse._contentControl.RenderTransform);
                 newEllipse._contentControl.RenderTransformOrigin = oEllipse._contentControl.RenderTransformOrigin;
                 newEllipse._contentControl.LayoutTransform = Clone(oEllipse._contentControl.LayoutTransform);
@@ -583,7 +583,7 @@ namespace WinSnapper.Components
             }
             else if (component is ArrowComponent oArrow)
             {
-                var newArrow = App.MainWin.LoadArrowComponent(canvas, oArrow.StrokeOnly, oArrow.Width, oArrow.Height);
+                var newArrow = App.MainWin.LoadArrowComponent(canvas, oArrow.StrokeOnly, oArrow.Width, oArrow.Height, true);
                 newArrow._contentControl.RenderTransform = Clone(oArrow._contentControl.RenderTransform);
                 newArrow._contentControl.RenderTransformOrigin = oArrow._contentControl.RenderTransformOrigin;
                 newArrow._contentControl.LayoutTransform = Clone(oArrow._contentControl.LayoutTransform);

@@ -5,7 +5,7 @@ using System.Windows.Controls.Primitives;
 namespace WinSnapper.Components
 {
     /// <summary>
-    /// Covers a component in DesignerItemTemplate. Dragging it moves the component, its
+    /// Lies under a component's content in DesignerItemTemplate. Dragging it moves the component, its
     /// DataContext, on its canvas.
     /// </summary>
     public class MoveThumb : Thumb

@@ -24,7 +24,7 @@ public static class CommonHelpers
         {
             angle -= 180;
         }
-        else if (fromPoint.X > toPoint.X)
+        else if (fromPoint.X >= toPoint.X)
         {
             angle += 180;
         }
@@ -89,7 +89,7 @@ public static class CommonHelpers
                     return;
                 }
 
-                var textComponent = App.MainWin.LoadTextComponent(innerCanvas, false);
+                var textComponent = App.MainWin.LoadTextComponent(innerCanvas, true);
                 textComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
                 component.Children.Add(textComponent);
             };
@@ -106,7 +106,7 @@ public static class CommonHelpers
             {
                 // The plain headers pass true and the (Solid) variants pass false. Arrows are 200
                 // by 20, and rectangles and ellipses are 200 by 100.
-                var shapeComponent = App.MainWin.LoadArrowComponent(innerCanvas, true, 200, 20, false);
+                var shapeComponent = App.MainWin.LoadArrowComponent(innerCanvas, true, 200, 20, true);
                 shapeComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
                 component.Children.Add(shapeComponent);
             };
@@ -115,7 +115,7 @@ public static class CommonHelpers
             addShapeMenu.Items.Add(addArrow2Menu);
             addArrow2Menu.Click += (sender, args) =>
             {
-                var shapeComponent = App.MainWin.LoadArrowComponent(innerCanvas, false, 200, 20, false);
+                var shapeComponent = App.MainWin.LoadArrowComponent(innerCanvas, false, 200, 20, true);
                 shapeComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
                 component.Children.Add(shapeComponent);
             };
@@ -126,7 +126,7 @@ public static class CommonHelpers
             addShapeMenu.Items.Add(addRectangle1Menu);
             addRectangle1Menu.Click += (sender, args) =>
             {
-                var shapeComponent = App.MainWin.LoadRectangleComponent(innerCanvas, true, 200, 100, false);
+                var shapeComponent = App.MainWin.LoadRectangleComponent(innerCanvas, true, 200, 100, true);
                 shapeComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
                 component.Children.Add(shapeComponent);
             };
@@ -135,7 +135,7 @@ public static class CommonHelpers
             addShapeMenu.Items.Add(addRectangle2Menu);
             addRectangle2Menu.Click += (sender, args) =>
             {
-                var shapeComponent = App.MainWin.LoadRectangleComponent(innerCanvas, false, 200, 100, false);
+                var shapeComponent = App.MainWin.LoadRectangleComponent(innerCanvas, false, 200, 100, true);
                 shapeComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
                 component.Children.Add(shapeComponent);
             };
@@ -146,7 +146,7 @@ public static class CommonHelpers
             addShapeMenu.Items.Add(addEllipse1Menu);
             addEllipse1Menu.Click += (sender, args) =>
             {
-                var shapeComponent = App.MainWin.LoadEllipseComponent(innerCanvas, true, 200, 100, false);
+                var shapeComponent = App.MainWin.LoadEllipseComponent(innerCanvas, true, 200, 100, true);
                 shapeComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
                 component.Children.Add(shapeComponent);
             };
@@ -155,7 +155,7 @@ public static class CommonHelpers
             addShapeMenu.Items.Add(addEllipse2Menu);
             addEllipse2Menu.Click += (sender, args) =>
             {
-                var shapeComponent = App.MainWin.LoadEllipseComponent(innerCanvas, false, 200, 100, false);
+                var shapeComponent = App.MainWin.LoadEllipseComponent(innerCanvas, false, 200, 100, true);
                 shapeComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
                 component.Children.Add(shapeComponent);
             };
