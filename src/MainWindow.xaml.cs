@@ -1362,12 +1362,16 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Closing only hides the window, so it and its canvas stay alive for the next capture.
+    /// Closing only hides the window to the tray, or minimises it to the taskbar when "Minimize on
+    /// close" is ticked, so it and its canvas stay alive for the next capture.
     /// </summary>
     private void MainWindow_OnClosing(object sender, CancelEventArgs e)
     {
         e.Cancel = true;
-        Hide();
+        if (Properties.Settings.Default.MinimizeOnClose)
+            WindowState = WindowState.Minimized;
+        else
+            Hide();
     }
 
     /// <summary>

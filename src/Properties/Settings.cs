@@ -1,9 +1,13 @@
+using System;
+using System.ComponentModel;
 using System.Configuration;
+using Microsoft.Win32;
 
 namespace WinSnapper.Properties
 {
     /// <summary>
-    /// The user's settings. SettingsDialog reads and writes them by name and saves on every click.
+    /// The user's settings. SettingsDialog reads and writes them by name and saves on every click,
+    /// and each save registers or unregisters the program's start with Windows.
     /// </summary>
     internal sealed class Settings : ApplicationSettingsBase
     {
@@ -23,6 +27,17 @@ namespace WinSnapper.Properties
         {
             get => (bool)this[nameof(MinimizeOnClose)];
             set => this[nameof(MinimizeOnClose)] = value;
+        }
+
+        protected override void OnSettingsSaving(object sender, CancelEventArgs e)
+        {
+            base.OnSettingsSaving(sender, e);
+
+            using var run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            if (AutoStartWithWindows)
+                run.SetValue("WinSnapper", $"\"{Environment.ProcessPath}\"");
+            else
+                run.DeleteValue("WinSnapper", false);
         }
     }
 }
