@@ -534,6 +534,8 @@ namespace WinSnapper.Components
                 textComponent._contentControl.RenderTransformOrigin = oText._contentControl.RenderTransformOrigin;
                 textComponent._contentControl.LayoutTransform = Clone(oText._contentControl.LayoutTransform);
                 textComponent.UpdateText(oText.GetText());
+                textComponent.SetWidth(oText.GetRenderedWidth());
+                textComponent.SetHeight(oText.GetRenderedHeight());
                 // Position is applied last, after transforms and size.
                 textComponent.UpdatePosition(oText.GetRenderedX(), oText.GetRenderedY());
 
@@ -609,12 +611,15 @@ namespace WinSnapper.Components
                 newImage._contentControl.LayoutTransform = Clone(oImage._contentControl.LayoutTransform);
                 newImage.SetWidth(oImage.GetRenderedWidth());
                 newImage.SetHeight(oImage.GetRenderedHeight());
+                newImage.GetScaleTransform().ScaleX = oImage.GetScaleTransform().ScaleX;
+                newImage.GetScaleTransform().ScaleY = oImage.GetScaleTransform().ScaleY;
+                newImage.UpdatePosition(oImage.GetRenderedX(), oImage.GetRenderedY());
 
                 if (oImage.Children.Any())
                 {
                     foreach (var item in oImage.Children)
                     {
-                        newImage.Children.Add(Clone(item, newImage.InnerCanvas, oImage));
+                        newImage.Children.Add(Clone(item, newImage.InnerCanvas, newImage));
                     }
                 }
 
