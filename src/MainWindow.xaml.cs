@@ -924,7 +924,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Round-trips the source through PNG, so clipboard bitmaps and decoded files both arrive as a
-    /// BitmapImage.
+    /// BitmapImage. The PNG is read from its start and decoded during EndInit, before the stream is
+    /// disposed.
     /// </summary>
     private void LoadImageFromBitmap(BitmapSource source)
     {
@@ -932,10 +933,11 @@ public partial class MainWindow : Window
         using var stream = new MemoryStream();
         encoder.Frames.Add(BitmapFrame.Create(source));
         encoder.Save(stream);
+        stream.Position = 0;
 
         var image = new BitmapImage();
         image.BeginInit();
-        image.CacheOption = BitmapCacheOption.Default;
+        image.CacheOption = BitmapCacheOption.OnLoad;
         image.StreamSource = stream;
         image.EndInit();
 
@@ -966,18 +968,22 @@ public partial class MainWindow : Window
         if (custom)
         {
             // Custom width and height fall back to 500 when the text is not a number, and are
-            // capped at 5000. OutputSize is a struct, so the list entry is replaced rather than
-            // modified.
+            // kept between 0 and 5000. OutputSize is a struct, so the list entry is replaced rather
+            // than modified.
             if (!int.TryParse(CustomWidth.Text, out var cw))
                 cw = 500;
             if (cw > 5000)
                 cw = 5000;
+            if (cw < 0)
+                cw = 0;
             ImageSizes[^1] = ImageSizes[^1].WithNewWidth(cw);
 
             if (!int.TryParse(CustomHeight.Text, out var ch))
                 ch = 500;
             if (ch > 5000)
                 ch = 5000;
+            if (ch < 0)
+                ch = 0;
             ImageSizes[^1] = ImageSizes[^1].WithNewHeight(ch);
         }
 
@@ -1209,7 +1215,7 @@ public partial class MainWindow : Window
 
         encoder.Save(ms);
 
-        var bitmap = new Bitmap(ms);
+        using var bitmap = new Bitmap(ms);
 
         var min = new System.Drawing.Point(int.MaxValue, int.MaxValue);
         var max = new System.Drawing.Point(int.MinValue, int.MinValue);
@@ -1329,8 +1335,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Each dropped file is read into memory and decoded on its own. A bad file shows a message and
-    /// the others continue. Unlike paste, there is no 15-file limit here.
+    /// Each dropped file is read into memory and decoded on its own. A file that can't be read or
+    /// decoded shows a message and the others continue. Unlike paste, there is no 15-file limit
+    /// here.
     /// </summary>
     private void RenderGrid_OnDrop(object sender, DragEventArgs e)
     {
@@ -1338,7 +1345,16 @@ public partial class MainWindow : Window
         {
             var files = (string[])e.Data.GetData(DataFormats.FileDrop);
             foreach (var file in files)
-                LoadImageBytes(System.IO.File.ReadAllBytes(file));
+            {
+                try
+                {
+                    LoadImageBytes(System.IO.File.ReadAllBytes(file));
+                }
+                catch (Exception exception)
+                {
+                    MessageBox.Show(exception.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+            }
         }
     }
 
@@ -1396,8 +1412,15 @@ public partial class MainWindow : Window
         };
         if (dialog.ShowDialog() == true)
         {
-            var bytes = System.IO.File.ReadAllBytes(dialog.FileName);
-            LoadImageBytes(bytes);
+            try
+            {
+                var bytes = System.IO.File.ReadAllBytes(dialog.FileName);
+                LoadImageBytes(bytes);
+            }
+            catch (Exception exception)
+            {
+                MessageBox.Show(exception.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 
@@ -1417,7 +1440,7 @@ public partial class MainWindow : Window
         };
         if (dialog.ShowDialog() == true)
         {
-            var bitmap = GetImage();
+            using var bitmap = GetImage();
 
             using var fileStream = new FileStream(dialog.FileName, FileMode.Create);
             SaveAsPng(bitmap, fileStream);
@@ -1443,9 +1466,9 @@ public partial class MainWindow : Window
         if (BaseComponent.AllComponents.Count == 0)
             return;
 
-        var bmp = GetImage();
+        using var bmp = GetImage();
 
-        var tempfile = Path.GetTempFileName() + ".png";
+        var tempfile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
         using var stream = new FileStream(tempfile, FileMode.Create);
         SaveAsPng(bmp, stream);
 
@@ -1647,7 +1670,7 @@ public partial class MainWindow : Window
         {
             if (list is null && to is null)
             {
-                freeLineComponent = LoadFreeLineComponent(canvas, !IsSolidButtonClicked(sender));
+                freeLineComponent = LoadFreeLineComponent(canvas);
                 freeLineComponent.LockMovement();
                 freeLineComponent.LockResize();
                 freeLineComponent.UpdatePosition(from.X, from.Y);

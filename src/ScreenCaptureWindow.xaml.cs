@@ -133,7 +133,8 @@ public partial class ScreenCaptureWindow : IDisposable
         ClippedScreen.Clip = new RectangleGeometry(new Rect(startPoint, endPoint));
         Geometry geometry = ClippedScreen.Clip;
 
-        if (geometry == null || geometry.Bounds == Rect.Empty)
+        // A click without a drag gives a selection with no width or height, which is ignored too.
+        if (geometry == null || geometry.Bounds == Rect.Empty || geometry.Bounds.Width == 0 || geometry.Bounds.Height == 0)
         {
             return;
         }
@@ -151,9 +152,10 @@ public partial class ScreenCaptureWindow : IDisposable
         }
         catch (Exception)
         {
-            // If copying fails, the window stops being topmost, and the reload and close below
-            // still run.
+            // If copying fails, the window stops being topmost so the message shows above it, and
+            // the reload and close below still run.
             Topmost = false;
+            MessageBox.Show("The selection could not be copied to the clipboard", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         // The main window is reloaded and shown first, and only then are the capture windows

@@ -268,10 +268,11 @@ namespace WinSnapper.Components
                 }
 
                 // Index 0 is taken each time because the list shrinks. Children are removed
-                // without a further prompt.
+                // without a further prompt. A child that Clone could not copy, such as a free
+                // line, is null here.
                 while (Children.Any())
                 {
-                    Children[0].RemoveComponent(noWarning: true);
+                    Children[0]?.RemoveComponent(noWarning: true);
                     Children.RemoveAt(0);
                 }
             }

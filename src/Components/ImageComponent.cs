@@ -62,6 +62,9 @@ namespace WinSnapper.Components
 
         private void Init()
         {
+            // A reset keeps the inner canvas with its children, and the scale transform that
+            // conceal regions share, and attaches the layout handler and tool menus only once.
+            var firstInit = _innerCanvas is null;
             Opacity = 1d;
 
             var canvasWidth = _canvas.ActualWidth;
@@ -81,7 +84,7 @@ namespace WinSnapper.Components
                 BorderBrush = new SolidColorBrush(edgeColor),
                 IsHitTestVisible = false,
                 RenderTransformOrigin = new Point(0, 0),
-                RenderTransform = new ScaleTransform(1, 1)
+                RenderTransform = _borderImageOuter?.RenderTransform ?? new ScaleTransform(1, 1)
             };
             _borderImageOuter.Background = _borderImageOuter.BorderBrush;
 
@@ -116,9 +119,10 @@ namespace WinSnapper.Components
             _borderImage.UpdateLayout();
             _borderImageOuter.UpdateLayout();
 
-            _innerCanvas = new Canvas();
+            _innerCanvas ??= new Canvas();
 
-            _innerCanvas.Children.Add(_borderImageOuter);
+            // First, so the children drawn on the image stay above it.
+            _innerCanvas.Children.Insert(0, _borderImageOuter);
             _contentControl.Content = _innerCanvas;
 
             _innerCanvas.UpdateLayout();
@@ -129,35 +133,45 @@ namespace WinSnapper.Components
 
             UpdatePositionToCenter();
 
-            _contentControl.LayoutUpdated += ((sender, args) =>
+            if (firstInit)
             {
-                // Only while the pointer is over a resize thumb, the outer border is scaled to the
-                // control's size rather than re-laid out. Example: original width 800 with padding
-                // 50 gives 900; a control width of 450 gives a difference of 0.5 and a ScaleX of
-                // 0.5.
-                if (Mouse.DirectlyOver is ResizeThumb)
+                _contentControl.LayoutUpdated += ((sender, args) =>
                 {
-                    var scaleTransform = _borderImageOuter.RenderTransform as ScaleTransform;
-                    var borderImageOuterWidth = _originalWidth + (HorizontalPadding * 2);
-                    var borderImageOuterHeight = _originalHeight + (VerticalPadding * 2);
-                    var xPercDiff = (borderImageOuterWidth - _contentControl.ActualWidth) / borderImageOuterWidth;
-                    var yPercDiff = (borderImageOuterHeight - _contentControl.ActualHeight) / borderImageOuterHeight;
-                    scaleTransform.ScaleX = 1 - xPercDiff;
-                    scaleTransform.ScaleY = 1 - yPercDiff;
-                    _borderImageOuter.UpdateLayout();
-                }
-            });
+                    // Only while the pointer is over a resize thumb, the outer border is scaled to
+                    // the control's size rather than re-laid out. Example: original width 800 with
+                    // padding 50 gives 900; a control width of 450 gives a difference of 0.5 and a
+                    // ScaleX of 0.5.
+                    if (Mouse.DirectlyOver is ResizeThumb)
+                    {
+                        var scaleTransform = _borderImageOuter.RenderTransform as ScaleTransform;
+                        var borderImageOuterWidth = _originalWidth + (HorizontalPadding * 2);
+                        var borderImageOuterHeight = _originalHeight + (VerticalPadding * 2);
+                        var xPercDiff = (borderImageOuterWidth - _contentControl.ActualWidth) / borderImageOuterWidth;
+                        var yPercDiff = (borderImageOuterHeight - _contentControl.ActualHeight) / borderImageOuterHeight;
+                        scaleTransform.ScaleX = 1 - xPercDiff;
+                        scaleTransform.ScaleY = 1 - yPercDiff;
+                        _borderImageOuter.UpdateLayout();
+                    }
+                });
 
-            CommonHelpers.AddToolMenus(this, _contentControl, source: BitmapSource, _innerCanvas);
+                CommonHelpers.AddToolMenus(this, _contentControl, source: BitmapSource, _innerCanvas);
+            }
         }
 
         public void ResetImage(BitmapSource source)
         {
             BitmapSource = source;
-            // Init builds new borders and a new inner canvas and reads the edge colour again. It
-            // also attaches its layout handler and tool menus again.
-            _canvas.Children.Remove(_borderImageOuter);
+            var radius = Radius;
+            var opacity = Opacity;
+            // Init builds new borders and reads the edge colour again. The stored radius,
+            // opacity, padding, shadow and blur are then applied to the new borders.
+            _innerCanvas.Children.Remove(_borderImageOuter);
             Init();
+            UpdateRadius(radius);
+            UpdateOpacity(opacity);
+            UpdatePad(HorizontalPadding, VerticalPadding);
+            UpdateShadow(ShadowOpacity, Shadow);
+            UpdateBlur(Blur);
         }
 
         private Color GetEdgeColor()
@@ -257,7 +271,7 @@ namespace WinSnapper.Components
 
         public Point GetPosition()
         {
-            return new Point(Canvas.GetLeft(_borderImageOuter), Canvas.GetTop(_borderImageOuter));
+            return new Point(Canvas.GetLeft(_contentControl), Canvas.GetTop(_contentControl));
         }
 
         /// <summary>

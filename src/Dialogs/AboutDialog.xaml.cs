@@ -86,6 +86,7 @@ namespace WinSnapper.Dialogs
             catch (Exception exception)
             {
                  SetUpdateButtonStatus(this.ButtonCheckUpdate, "show");
+                 MessageBox.Show("The update check failed: " + exception.Message, "Check for Updates", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
