@@ -133,29 +133,29 @@ namespace WinSnapper.Components
 
             UpdatePositionToCenter();
 
-            if (firstInit)
-            {
-                _contentControl.LayoutUpdated += ((sender, args) =>
-                {
-                    // Only while the pointer is over a resize thumb, the outer border is scaled to
-                    // the control's size rather than re-laid out. Example: original width 800 with
-                    // padding 50 gives 900; a control width of 450 gives a difference of 0.5 and a
-                    // ScaleX of 0.5.
-                    if (Mouse.DirectlyOver is ResizeThumb)
-                    {
-                        var scaleTransform = _borderImageOuter.RenderTransform as ScaleTransform;
-                        var borderImageOuterWidth = _originalWidth + (HorizontalPadding * 2);
-                        var borderImageOuterHeight = _originalHeight + (VerticalPadding * 2);
-                        var xPercDiff = (borderImageOuterWidth - _contentControl.ActualWidth) / borderImageOuterWidth;
-                        var yPercDiff = (borderImageOuterHeight - _contentControl.ActualHeight) / borderImageOuterHeight;
-                        scaleTransform.ScaleX = 1 - xPercDiff;
-                        scaleTransform.ScaleY = 1 - yPercDiff;
-                        _borderImageOuter.UpdateLayout();
-                    }
-                });
+            if (!firstInit)
+                return;
 
-                CommonHelpers.AddToolMenus(this, _contentControl, source: BitmapSource, _innerCanvas);
-            }
+            _contentControl.LayoutUpdated += ((sender, args) =>
+            {
+                // Only while the pointer is over a resize thumb, the outer border is scaled to the
+                // control's size rather than re-laid out. Example: original width 800 with padding
+                // 50 gives 900; a control width of 450 gives a difference of 0.5 and a ScaleX of
+                // 0.5.
+                if (Mouse.DirectlyOver is ResizeThumb)
+                {
+                    var scaleTransform = _borderImageOuter.RenderTransform as ScaleTransform;
+                    var borderImageOuterWidth = _originalWidth + (HorizontalPadding * 2);
+                    var borderImageOuterHeight = _originalHeight + (VerticalPadding * 2);
+                    var xPercDiff = (borderImageOuterWidth - _contentControl.ActualWidth) / borderImageOuterWidth;
+                    var yPercDiff = (borderImageOuterHeight - _contentControl.ActualHeight) / borderImageOuterHeight;
+                    scaleTransform.ScaleX = 1 - xPercDiff;
+                    scaleTransform.ScaleY = 1 - yPercDiff;
+                    _borderImageOuter.UpdateLayout();
+                }
+            });
+
+            CommonHelpers.AddToolMenus(this, _contentControl, source: BitmapSource, _innerCanvas);
         }
 
         public void ResetImage(BitmapSource source)
