@@ -218,8 +218,11 @@ namespace WinSnapper.Components
                     Command = new RelayCommand(o =>
                     {
                         // The copy is not offset, so it lands exactly on the original. Clone also
-                        // selects the original.
-                        Clone(this, Canvas);
+                        // selects the original. A copy on a parent's inner canvas joins that
+                        // parent's children, as the original did.
+                        var copy = Clone(this, Canvas);
+                        if (copy is not null)
+                            AllComponents.FirstOrDefault(x => x.Children.Contains(this))?.Children.Add(copy);
                     })
                 });
 
@@ -268,18 +271,25 @@ namespace WinSnapper.Components
                 }
 
                 // Index 0 is taken each time because the list shrinks. Children are removed
-                // without a further prompt. A child that Clone could not copy, such as a free
-                // line, is null here.
+                // without a further prompt, and each removed child takes itself out of this list.
+                // A child that Clone could not copy, such as a free line, is null and is taken out
+                // here.
                 while (Children.Any())
                 {
-                    Children[0]?.RemoveComponent(noWarning: true);
-                    Children.RemoveAt(0);
+                    var child = Children[0];
+                    child?.RemoveComponent(noWarning: true);
+                    Children.Remove(child);
                 }
             }
 
             _contentControl.Content = null;
             AllComponents.Remove(this);
             Canvas.Children.Remove(_contentControl);
+
+            // A deleted child leaves its parent's list, so a later Duplicate of the parent
+            // doesn't bring it back.
+            foreach (var component in AllComponents)
+                component.Children.Remove(this);
         }
 
         public void UpdatePositionToCenter()
@@ -522,11 +532,12 @@ namespace WinSnapper.Components
 
         /// <summary>
         /// Dispatches on the concrete type and returns null for any other type, such as a
-        /// watermark. Child copies go onto the new block's InnerCanvas.
+        /// watermark, and for the null that a copied free line leaves among a copy's children.
+        /// Child copies go onto the new block's InnerCanvas.
         /// </summary>
         public static BaseComponent Clone(BaseComponent component, Canvas canvas, BaseComponent parent = null)
         {
-            component.Select();
+            component?.Select();
 
             if (component is TextComponent oText)
             {
