@@ -69,8 +69,8 @@ namespace WinSnapper.Components
 
             var canvasWidth = _canvas.ActualWidth;
             var canvasHeight = _canvas.ActualHeight;
-            var width = (double)BitmapSource.Width;
-            var height = (double)BitmapSource.Height;
+            var width = BitmapSource.Width;
+            var height = BitmapSource.Height;
             _originalWidth = width;
             _originalHeight = height;
             // The padding area is painted with the image's most frequent pixel colour, so it
@@ -185,13 +185,13 @@ namespace WinSnapper.Components
             var pixelDictionary = new Dictionary<Color, int>();
             for (var i = 0; i < pixelData.Length; i += 4)
             {
-                var blue = pixelData[i + 2];
+                var red = pixelData[i + 2];
                 var green = pixelData[i + 1];
-                var red = pixelData[i];
+                var blue = pixelData[i];
 
                 // For Bgra32 byte order, this passes byte 2 as red, byte 1 as green, byte 0 as
                 // blue and byte 3 as alpha.
-                var color = Color.FromArgb(pixelData[i + 3], blue, green, red);
+                var color = Color.FromArgb(pixelData[i + 3], red, green, blue);
                 if (pixelDictionary.Keys.Contains(color))
                 {
                     pixelDictionary[color]++;
