@@ -25,7 +25,7 @@ namespace WinSnapper.Components
         {
             _imageComponent = imageComponent;
             _bitmapSource = bitmapSource;
-            Init2();
+            InitBlurredCopy();
         }
 
         public static ConcealComponent New(Canvas canvas, BitmapSource source, ImageComponent imageComponent, int width,
@@ -51,7 +51,7 @@ namespace WinSnapper.Components
             return new Int32Rect(x, y, (int)Width + 1, (int)Height + 1);
         }
 
-        private void Init2()
+        private void InitBlurredCopy()
         {
             _innerCanvas = new Canvas()
             {
