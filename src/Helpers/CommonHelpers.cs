@@ -64,8 +64,8 @@ public static class CommonHelpers
 
         if (component is ImageComponent imgComponent)
         {
-            var addImageMenu = new MenuItem { Header = "Add Concealer" };
-            addImageMenu.Click += (sender, args) =>
+            var addConcealerMenu = new MenuItem { Header = "Add Concealer" };
+            addConcealerMenu.Click += (sender, args) =>
             {
                 // The new concealer is 200 by 50, placed at the last right-click point and added
                 // to this component's children.
@@ -73,7 +73,7 @@ public static class CommonHelpers
                 concealComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
                 component.Children.Add(concealComponent);
             };
-            contentControl.ContextMenu.Items.Insert(0, addImageMenu);
+            contentControl.ContextMenu.Items.Insert(0, addConcealerMenu);
         }
 
         // Text is offered on images, shapes and fixed shapes, while the concealer and shape menus
@@ -100,9 +100,9 @@ public static class CommonHelpers
         {
             var addShapeMenu = new MenuItem { Header = "Add Shape" };
 
-            var addArrow1Menu = new MenuItem { Header = "Arrow" };
-            addShapeMenu.Items.Add(addArrow1Menu);
-            addArrow1Menu.Click += (sender, args) =>
+            var addArrowMenu = new MenuItem { Header = "Arrow" };
+            addShapeMenu.Items.Add(addArrowMenu);
+            addArrowMenu.Click += (sender, args) =>
             {
                 // The plain headers pass true and the (Solid) variants pass false. Arrows are 200
                 // by 20, and rectangles and ellipses are 200 by 100.
@@ -111,9 +111,9 @@ public static class CommonHelpers
                 component.Children.Add(shapeComponent);
             };
 
-            var addArrow2Menu = new MenuItem { Header = "Arrow (Solid)" };
-            addShapeMenu.Items.Add(addArrow2Menu);
-            addArrow2Menu.Click += (sender, args) =>
+            var addSolidArrowMenu = new MenuItem { Header = "Arrow (Solid)" };
+            addShapeMenu.Items.Add(addSolidArrowMenu);
+            addSolidArrowMenu.Click += (sender, args) =>
             {
                 var shapeComponent = App.MainWin.LoadArrowComponent(innerCanvas, false, 200, 20, true);
                 shapeComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
@@ -122,18 +122,18 @@ public static class CommonHelpers
 
             addShapeMenu.Items.Add(new Separator());
 
-            var addRectangle1Menu = new MenuItem { Header = "Rectangle" };
-            addShapeMenu.Items.Add(addRectangle1Menu);
-            addRectangle1Menu.Click += (sender, args) =>
+            var addRectangleMenu = new MenuItem { Header = "Rectangle" };
+            addShapeMenu.Items.Add(addRectangleMenu);
+            addRectangleMenu.Click += (sender, args) =>
             {
                 var shapeComponent = App.MainWin.LoadRectangleComponent(innerCanvas, true, 200, 100, true);
                 shapeComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
                 component.Children.Add(shapeComponent);
             };
 
-            var addRectangle2Menu = new MenuItem { Header = "Rectangle (Solid)" };
-            addShapeMenu.Items.Add(addRectangle2Menu);
-            addRectangle2Menu.Click += (sender, args) =>
+            var addSolidRectangleMenu = new MenuItem { Header = "Rectangle (Solid)" };
+            addShapeMenu.Items.Add(addSolidRectangleMenu);
+            addSolidRectangleMenu.Click += (sender, args) =>
             {
                 var shapeComponent = App.MainWin.LoadRectangleComponent(innerCanvas, false, 200, 100, true);
                 shapeComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
@@ -142,18 +142,18 @@ public static class CommonHelpers
 
             addShapeMenu.Items.Add(new Separator());
 
-            var addEllipse1Menu = new MenuItem { Header = "Ellipse" };
-            addShapeMenu.Items.Add(addEllipse1Menu);
-            addEllipse1Menu.Click += (sender, args) =>
+            var addEllipseMenu = new MenuItem { Header = "Ellipse" };
+            addShapeMenu.Items.Add(addEllipseMenu);
+            addEllipseMenu.Click += (sender, args) =>
             {
                 var shapeComponent = App.MainWin.LoadEllipseComponent(innerCanvas, true, 200, 100, true);
                 shapeComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
                 component.Children.Add(shapeComponent);
             };
 
-            var addEllipse2Menu = new MenuItem { Header = "Ellipse (Solid)" };
-            addShapeMenu.Items.Add(addEllipse2Menu);
-            addEllipse2Menu.Click += (sender, args) =>
+            var addSolidEllipseMenu = new MenuItem { Header = "Ellipse (Solid)" };
+            addShapeMenu.Items.Add(addSolidEllipseMenu);
+            addSolidEllipseMenu.Click += (sender, args) =>
             {
                 var shapeComponent = App.MainWin.LoadEllipseComponent(innerCanvas, false, 200, 100, true);
                 shapeComponent.UpdatePosition(rightClickPos.X, rightClickPos.Y);
