@@ -37,9 +37,9 @@ namespace WinSnapper.Components
         /// <summary>
         /// A false return cancels the removal, and the block stays in place.
         /// </summary>
-        public delegate bool BeforeRemovehandler(object sender);
+        public delegate bool BeforeRemoveHandler(object sender);
 
-        public event BeforeRemovehandler BeforeRemove;
+        public event BeforeRemoveHandler BeforeRemove;
 
         public object Tag { get; set; }
 
@@ -389,12 +389,12 @@ namespace WinSnapper.Components
         /// </summary>
         public System.Drawing.Rectangle GetBoundingRectangle()
         {
-            int X = (int)GetRenderedX();
+            int x = (int)GetRenderedX();
             int y = (int)GetRenderedY();
             int w = (int)GetRenderedWidth();
             int h = (int)GetRenderedHeight();
 
-            return new System.Drawing.Rectangle(X, y, w, h);
+            return new System.Drawing.Rectangle(x, y, w, h);
         }
 
         public void Rotate(double angle)
