@@ -958,8 +958,6 @@ public partial class MainWindow : Window
         RenderCanvas.Margin = new Thickness(0, 0, 0, 0);
         RenderCanvas.RenderTransform = null;
 
-        var alw = RenderGrid.ActualWidth;
-        var alh = RenderGrid.ActualHeight;
         var sz = ComboSizes.SelectedItem.ToString();
         var custom = sz == "Custom";
 
@@ -1005,8 +1003,6 @@ public partial class MainWindow : Window
         var scaledSize = outputSize.GetScaled(SliderBackgroundScale.Value);
         var width = scaledSize.Width;
         var height = scaledSize.Height;
-        var cactualw = RenderGrid.ActualWidth;
-        var cactualh = RenderGrid.ActualHeight;
 
         RenderCanvas.Width = width;
         RenderCanvas.Height = height;
@@ -1172,32 +1168,30 @@ public partial class MainWindow : Window
         RenderGrid.UpdateLayout();
         RenderGrid.Background = new SolidColorBrush(Color.FromArgb(0, 255, 255, 255));
 
-        var c = RenderGrid;
-
         var dpi = DisplayScalingHelper.GetCurrentDisplayScale(new System.Windows.Interop.WindowInteropHelper(this).Handle);
         // Render size is the larger of the chosen output size and the grid's current size, in 96
         // DPI pixels.
-        var max = new Size(Math.Max(size.Width, c.ActualWidth), Math.Max(size.Height, c.ActualHeight));
+        var max = new Size(Math.Max(size.Width, RenderGrid.ActualWidth), Math.Max(size.Height, RenderGrid.ActualHeight));
         dpi = 1;
 
-        c.Measure(max);
-        c.Arrange(new Rect(max));
-        c.UpdateLayout();
+        RenderGrid.Measure(max);
+        RenderGrid.Arrange(new Rect(max));
+        RenderGrid.UpdateLayout();
 
         var dpiX = 96;
         var dpiY = 96;
         var renderTargetBitmap = new RenderTargetBitmap(Convert.ToInt32(max.Width * dpi), Convert.ToInt32(max.Height * dpi),
             dpiX, dpiY, PixelFormats.Pbgra32);
-        renderTargetBitmap.Render(c);
+        renderTargetBitmap.Render(RenderGrid);
 
         // The saved transform, cache and background are restored before trimming.
         RenderGrid.LayoutTransform = layout;
         RenderCanvas.CacheMode = cache;
         RenderGrid.Background = bgColor;
 
-        c.Measure(new Size(0, 0));
-        c.Arrange(new Rect());
-        c.UpdateLayout();
+        RenderGrid.Measure(new Size(0, 0));
+        RenderGrid.Arrange(new Rect());
+        RenderGrid.UpdateLayout();
 
         return Trim(renderTargetBitmap);
     }
@@ -1550,8 +1544,7 @@ public partial class MainWindow : Window
     {
         foreach (var comp in BaseComponent.AllComponents.Where(x => x is TextComponent && x.IsSelected))
         {
-            var item  = comp as TextComponent;
-            item.UpdateText(TextToolText.Text);
+            (comp as TextComponent).UpdateText(TextToolText.Text);
         }
 
         RenderText();
