@@ -468,10 +468,10 @@ public partial class MainWindow : Window
         var style = FindResource("ColorStrokeRadio") as Style;
         var brushCvt = new BrushConverter();
 
-        foreach (var bg in _colorStrokes)
+        foreach (var colorStroke in _colorStrokes)
         {
-            var color = (SolidColorBrush)brushCvt.ConvertFrom(bg.Key);
-            var fgcolor = (SolidColorBrush)brushCvt.ConvertFrom(bg.Value);
+            var color = (SolidColorBrush)brushCvt.ConvertFrom(colorStroke.Key);
+            var fgcolor = (SolidColorBrush)brushCvt.ConvertFrom(colorStroke.Value);
             var radio = new RadioButton
             {
                 Style = style,
@@ -1732,22 +1732,22 @@ public partial class MainWindow : Window
                 {
                     if (x.GetType() == typeof(T))
                     {
-                        var d = x as FixedShapeComponent;
+                        var shape = x as FixedShapeComponent;
 
-                        return d is not null && d.IsPill;
+                        return shape is not null && shape.IsPill;
                     }
 
                     return false;
                 }).Max(x =>
                 {
-                    var tcomp = x.Children.Find(x =>
+                    var numberText = x.Children.Find(child =>
                     {
-                        var x1 = x as TextComponent;
+                        var text = child as TextComponent;
 
-                        return x1 is not null && x1.ReadOnly;
+                        return text is not null && text.ReadOnly;
                     }) as TextComponent;
 
-                    if (tcomp is not null && int.TryParse(tcomp.GetText(), out var n))
+                    if (numberText is not null && int.TryParse(numberText.GetText(), out var n))
                         return n;
 
                     return 0;
@@ -1841,7 +1841,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// X position at the last step of a label drag.
     /// </summary>
-    double lwMouseDownX;
+    double _lastDragX;
     /// <summary>
     /// Margin that AutoSizeBackground adds to the content size; CenterAlignContents uses half of
     /// it, 75, on each side.
@@ -1854,8 +1854,8 @@ public partial class MainWindow : Window
     /// </summary>
     private void LabelWidth_OnMouseDown(object sender, MouseButtonEventArgs e)
     {
-        lwLabel = LabelWidth;
-        lwMouseDownX = e.GetPosition(LabelWidth).X;
+        _draggedSizeLabel = LabelWidth;
+        _lastDragX = e.GetPosition(LabelWidth).X;
     }
 
     private void LabelWidth_OnMouseUp(object sender, MouseButtonEventArgs e)
@@ -1868,28 +1868,28 @@ public partial class MainWindow : Window
     /// </summary>
     private void MainWindow_OnMouseMove(object sender, MouseEventArgs e)
     {
-        if (e.LeftButton == MouseButtonState.Pressed && lwLabel is not null)
+        if (e.LeftButton == MouseButtonState.Pressed && _draggedSizeLabel is not null)
         {
-            if (lwLabel == LabelWidth)
+            if (_draggedSizeLabel == LabelWidth)
             {
                 var pos = e.GetPosition(LabelWidth);
-                if (pos.X > lwMouseDownX)
+                if (pos.X > _lastDragX)
                     CustomWidth.Text = (int.Parse(CustomWidth.Text) + 1).ToString();
-                else if (pos.X < lwMouseDownX)
+                else if (pos.X < _lastDragX)
                     CustomWidth.Text = (int.Parse(CustomWidth.Text) - 1).ToString();
 
-                lwMouseDownX = pos.X;
+                _lastDragX = pos.X;
             }
 
-            if (lwLabel == LabelHeight)
+            if (_draggedSizeLabel == LabelHeight)
             {
                 var pos = e.GetPosition(LabelHeight);
-                if (pos.X > lwMouseDownX)
+                if (pos.X > _lastDragX)
                     CustomHeight.Text = (int.Parse(CustomHeight.Text) + 1).ToString();
-                else if (pos.X < lwMouseDownX)
+                else if (pos.X < _lastDragX)
                     CustomHeight.Text = (int.Parse(CustomHeight.Text) - 1).ToString();
 
-                lwMouseDownX = pos.X;
+                _lastDragX = pos.X;
             }
 
             CenterAlignContents();
@@ -1898,15 +1898,15 @@ public partial class MainWindow : Window
 
     private void MainWindow_OnMouseUp(object sender, MouseButtonEventArgs e)
     {
-        lwLabel = null;
+        _draggedSizeLabel = null;
     }
 
-    private Label lwLabel;
+    private Label _draggedSizeLabel;
 
     private void LabelHeight_OnMouseDown(object sender, MouseButtonEventArgs e)
     {
-        lwLabel = LabelHeight;
-        lwMouseDownX = e.GetPosition(LabelHeight).X;
+        _draggedSizeLabel = LabelHeight;
+        _lastDragX = e.GetPosition(LabelHeight).X;
     }
 
     /// <summary>
