@@ -1677,7 +1677,7 @@ public partial class MainWindow : Window
             }
             else if(to is not null && freeLineComponent is not null)
             {
-                freeLineComponent.Finalize();
+                freeLineComponent.FinalizeLine();
                 freeLineComponent.LockMovement(false);
             }
         }, null, (Button)sender);

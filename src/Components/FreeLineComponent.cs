@@ -84,7 +84,7 @@ namespace WinSnapper.Components
         }
 
         //also shifts content control.
-        public void Finalize()
+        public void FinalizeLine()
         {
             // Needs at least one point, because Min and Max throw on an empty collection.
             var p = GetPoints();
