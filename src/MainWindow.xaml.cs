@@ -1408,8 +1408,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                var bytes = System.IO.File.ReadAllBytes(dialog.FileName);
-                LoadImageBytes(bytes);
+                LoadImageBytes(System.IO.File.ReadAllBytes(dialog.FileName));
             }
             catch (Exception exception)
             {
